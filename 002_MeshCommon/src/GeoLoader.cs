@@ -1,0 +1,132 @@
+using MeshCommon.Models;
+using System;
+using System.IO;
+using System.Text;
+using System.Windows.Media.Media3D;
+
+namespace MeshCommon
+{
+    /// <summary>
+    /// Parses a map file in its constructor: an optional terrain height grid followed by placed
+    /// object records until end of stream.
+    /// </summary>
+    public class GeoLoader
+    {
+        public GeoMeshes geoMap { get; set; }
+
+        public string inputPath { get; }
+
+        public GeoLoader(string inputPath)
+        {
+            this.inputPath = inputPath;
+
+            using (var br = new BinaryReader(File.Open(inputPath, FileMode.Open)))
+            {
+                // The file name up to its first dot must parse as an integer, e.g. "1234.geo"
+                // gives id 1234; otherwise int.Parse throws.
+                geoMap = new GeoMeshes(int.Parse(Path.GetFileName(inputPath).Split('.')[0]));
+                GeoMesh geo;
+
+                int fileID = 1;
+
+                var isMap = br.ReadByte();
+
+                // A zero flag byte means no terrain grid, only a two-byte value to skip before the
+                // object records.
+                if (isMap == 0)
+                {
+                    var dummy = br.ReadInt16();                    
+                }
+                else
+                {
+                    var count = br.ReadInt32();
+                    // The stored count is the total number of samples; the grid is square, so
+                    // 65536 samples give a 256 x 256 grid.
+                    count = (int)Math.Sqrt(count);
+                    geoMap.terrainMap = new float[count, count];
+
+                    for (int i = 0; i < count; i++)
+                    {
+                        for (int j = 0; j < count; j++)
+                        {
+                            // Heights are fixed point with 5 fractional bits, e.g. a stored 160
+                            // becomes 5.0.
+                            geoMap.terrainMap[i, j] = br.ReadInt16() / (float)32;
+                        }
+                    }
+                }
+
+                LoadGeoProcess?.Invoke((float)br.BaseStream.Position / (float)br.BaseStream.Length * 100, "Loaded terrain data");
+
+                // Records run to the exact end of the stream; a truncated record throws
+                // EndOfStreamException.
+                while (br.BaseStream.Position != br.BaseStream.Length)
+                {
+                    geo = new GeoMesh(fileID++);
+                    var nameLength = br.ReadInt16();
+                    var nameBytes = br.ReadBytes(nameLength);
+
+                    // Object paths are stored with forward slashes and turned into backslashes
+                    // here.
+                    geo.fileName = Encoding.UTF8.GetString(nameBytes).Replace("/", "\\");
+                    geo.position = new Point3D(br.ReadSingle(), br.ReadSingle(), br.ReadSingle());
+
+                    var matrix = new Matrix3D();
+
+                    matrix.M11 = br.ReadSingle();
+                    matrix.M12 = br.ReadSingle();
+                    matrix.M13 = br.ReadSingle();
+
+                    matrix.M21 = br.ReadSingle();
+                    matrix.M22 = br.ReadSingle();
+                    matrix.M23 = br.ReadSingle();
+
+                    matrix.M31 = br.ReadSingle();
+                    matrix.M32 = br.ReadSingle();
+                    matrix.M33 = br.ReadSingle();
+
+                    // The stored 3x3 rotation is transposed into the Matrix3D by swapping each
+                    // off-diagonal pair.
+                    var i1 = matrix.M12;
+                    var i2 = matrix.M21;
+
+                    matrix.M12 = i2;
+                    matrix.M21 = i1;
+
+                    i1 = matrix.M13;
+                    i2 = matrix.M31;
+
+                    matrix.M13 = i2;
+                    matrix.M31 = i1;
+
+                    i1 = matrix.M23;
+                    i2 = matrix.M32;
+
+                    matrix.M23 = i2;
+                    matrix.M32 = i1;
+
+
+
+                    geo.transform = matrix;
+
+                    // The scale value is read only to advance past it; it is not applied to the
+                    // transform.
+                    br.ReadSingle(); // scale
+
+                    geoMap.meshes.Add(geo);
+
+                    LoadGeoProcess?.Invoke((float)br.BaseStream.Position / (float)br.BaseStream.Length * 100, "Loaded geo mesh datas : " + geo.fileName);
+                }
+
+                LoadedGeoProcess?.Invoke(geoMap);
+            }
+        }
+
+        public static event ProcessGeoDelegate LoadGeoProcess;
+        public static event CompleteGeoDelegate LoadedGeoProcess;
+    }
+
+    public delegate void ProcessGeoDelegate(float percentage, string process);
+
+    public delegate void CompleteGeoDelegate(GeoMeshes geoMap);
+}
