@@ -91,8 +91,6 @@ namespace GeoPreview
                     Title = "Saved mesh files"; pbLoading.Value = 0;
                     miCancelSave.Visibility = Visibility.Collapsed;
                 });
-            // Set after the UI update so that a later stop callback takes the Running branch.
-            Status = ProgramStatus.Running;
         }
         /// <summary>
         /// Complete when cancel the save
@@ -174,6 +172,9 @@ namespace GeoPreview
         {
             Status = ProgramStatus.Exiting;
             CheckSaving();
+            // A running save ends the process from its stop callback.
+            if (!MeshService.Instance.IsSaving)
+                Close();
         }
         /// <summary>
         /// Exit app

@@ -69,8 +69,6 @@ namespace GeoPreview
             slTableSize.Value = 128;
             CalcularGrid();
             GenerateMinMap();
-            group.Children.Add(GeoMeshService.Instance.TerrainGeometryModel(minX, maxX, minY, maxY, _tableSizeOut));
-            addCollages();
         }
 
         private void hVp3DMouseDown(object sender, MouseButtonEventArgs e)
@@ -248,9 +246,10 @@ namespace GeoPreview
             // j counts the part models of the current object run within the map's child list. This
             // relies on GeometryModels adding each object's parts consecutively in part order.
             // Only the part whose index is SelectedObjectMesh.id - 1 is recoloured in each run.
-            // continuar stops further matches in that run.
+            // continuar stops further matches in that run. Both start again at each placement.
             var j = 0;
             var continuar = false;
+            var placement = 0;
             var GeoMap = GeoMeshService.Instance.GeoMap();
             // The cast assumes every child is a GeometryModel3D. The terrain model is one, and it
             // is skipped because it is not in Models.
@@ -260,6 +259,12 @@ namespace GeoPreview
                 {
                     int meshId = Models[model];
                     var gMesh = GeoMap.meshes[meshId - 1];
+                    if (meshId != placement)
+                    {
+                        placement = meshId;
+                        continuar = false;
+                        j = 0;
+                    }
 
                     if (gMesh.fileName == SelectedMeshFile.fileName)
                     {

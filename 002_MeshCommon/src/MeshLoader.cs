@@ -102,11 +102,8 @@ namespace MeshCommon
 
                     SaveMeshProcess?.Invoke(modifiedMesh, (process / meshes.Count) * 100);                    
 
-                    // The length is the character count but the name is written as ASCII, so a
-                    // name with non-ASCII characters gets a length that does not match the bytes
-                    // the loader reads.
-                    bw.Write((short)modifiedMesh.fileName.Length);
-                    bw.Write(Encoding.ASCII.GetBytes(modifiedMesh.fileName));
+                    bw.Write((short)Encoding.UTF8.GetByteCount(modifiedMesh.fileName));
+                    bw.Write(Encoding.UTF8.GetBytes(modifiedMesh.fileName));
 
                     var geometries = MeshGeometries(modifiedMesh);
 
