@@ -130,9 +130,8 @@ namespace GeoPreview
                 objects.Add(geometryModel, geometry.id);
                 _model.Children.Add(geometryModel);
             }
-            // The first geometry is returned for the caller. A file with no geometries makes this
-            // index throw.
-            outGeometryObject = geometries.ToList()[0];
+            // The first geometry is returned for the caller, or null for a file with no geometries.
+            outGeometryObject = geometries.FirstOrDefault();
             return _model;
         }
 

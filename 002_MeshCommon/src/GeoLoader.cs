@@ -20,7 +20,7 @@ namespace MeshCommon
         {
             this.inputPath = inputPath;
 
-            using (var br = new BinaryReader(File.Open(inputPath, FileMode.Open)))
+            using (var br = new BinaryReader(File.OpenRead(inputPath)))
             {
                 // The file name up to its first dot must parse as an integer, e.g. "1234.geo"
                 // gives id 1234; otherwise int.Parse throws.

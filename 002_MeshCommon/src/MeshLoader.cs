@@ -29,7 +29,7 @@ namespace MeshCommon
             InputPath = inputPath;
             meshes = new Dictionary<string, Mesh>();
 
-            using (var br = new BinaryReader(File.Open(InputPath, FileMode.Open)))
+            using (var br = new BinaryReader(File.OpenRead(InputPath)))
             {                
                 m_originalFileBytes = br.ReadBytes((int)br.BaseStream.Length);
                 br.BaseStream.Position = 0;
@@ -102,8 +102,11 @@ namespace MeshCommon
 
                     SaveMeshProcess?.Invoke(modifiedMesh, (process / meshes.Count) * 100);                    
 
-                    bw.Write((short)Encoding.UTF8.GetByteCount(modifiedMesh.fileName));
-                    bw.Write(Encoding.UTF8.GetBytes(modifiedMesh.fileName));
+                    // Names are stored with forward slashes, as they were before load turned them
+                    // into backslashes.
+                    var name = modifiedMesh.fileName.Replace("\\", "/");
+                    bw.Write((short)Encoding.UTF8.GetByteCount(name));
+                    bw.Write(Encoding.UTF8.GetBytes(name));
 
                     var geometries = MeshGeometries(modifiedMesh);
 
