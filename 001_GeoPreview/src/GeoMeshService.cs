@@ -5,7 +5,6 @@ using System.Windows.Media.Media3D;
 using MeshCommon;
 using MeshCommon.Models;
 using MaterialHelper = HelixToolkit.Wpf.MaterialHelper;
-using Point3D = System.Windows.Media.Media3D.Point3D;
 
 namespace GeoPreview
 {

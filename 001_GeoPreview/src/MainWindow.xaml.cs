@@ -51,7 +51,7 @@ namespace GeoPreview
             // through the Dispatcher.
             Dispatcher.Invoke(() => 
                 {
-                    pbLoading.Value = (double)percentage;
+                    pbLoading.Value = percentage;
                     Title = "Loaded mesh file: " + mesh.fileName;
                 });
         }
@@ -77,7 +77,7 @@ namespace GeoPreview
         {
             Dispatcher.Invoke(() => 
                 {
-                    pbLoading.Value = (double)percentage;
+                    pbLoading.Value = percentage;
                     Title = "Save mesh file: " + mesh.fileName;
                 });
         }
@@ -124,7 +124,7 @@ namespace GeoPreview
         {
             Dispatcher.Invoke(() => 
                 {
-                    pbLoading.Value = (double)percentage;
+                    pbLoading.Value = percentage;
                     if(Title != process) Title = process;
                 });
            

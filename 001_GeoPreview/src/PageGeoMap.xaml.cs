@@ -5,11 +5,7 @@ using System.Windows.Media;
 using System.Windows.Media.Media3D;
 using MeshCommon;
 using MeshCommon.Models;
-using Brushes = System.Windows.Media.Brushes;
 using MaterialHelper = HelixToolkit.Wpf.MaterialHelper;
-using Matrix3D = System.Windows.Media.Media3D.Matrix3D;
-using Model3D = System.Windows.Media.Media3D.Model3D;
-using RayMeshGeometry3DHitTestResult = System.Windows.Media.Media3D.RayMeshGeometry3DHitTestResult;
 
 namespace GeoPreview
 {
@@ -96,7 +92,7 @@ namespace GeoPreview
 
                         lbDPreviewDetail.Text = SelectedMeshFile.fileName;
 
-                        MyObj.Content = (Model3DGroup)MeshService.Instance.getModel3DGroup(SelectedMeshFile.fileName, out SelectModels, out SelectedObjectMesh);
+                        MyObj.Content = MeshService.Instance.getModel3DGroup(SelectedMeshFile.fileName, out SelectModels, out SelectedObjectMesh);
 
                         tbMyObjectId.Text = SelectedObjectMesh.id.ToString();
 

@@ -51,12 +51,12 @@ namespace MeshCommon
                         {
                             // Heights are fixed point with 5 fractional bits, e.g. a stored 160
                             // becomes 5.0.
-                            geoMap.terrainMap[i, j] = br.ReadInt16() / (float)32;
+                            geoMap.terrainMap[i, j] = br.ReadInt16() / 32f;
                         }
                     }
                 }
 
-                LoadGeoProcess?.Invoke((float)br.BaseStream.Position / (float)br.BaseStream.Length * 100, "Loaded terrain data");
+                LoadGeoProcess?.Invoke((float)br.BaseStream.Position / br.BaseStream.Length * 100, "Loaded terrain data");
 
                 // Records run to the exact end of the stream; a truncated record throws
                 // EndOfStreamException.
@@ -115,7 +115,7 @@ namespace MeshCommon
 
                     geoMap.meshes.Add(geo);
 
-                    LoadGeoProcess?.Invoke((float)br.BaseStream.Position / (float)br.BaseStream.Length * 100, "Loaded geo mesh datas : " + geo.fileName);
+                    LoadGeoProcess?.Invoke((float)br.BaseStream.Position / br.BaseStream.Length * 100, "Loaded geo mesh datas : " + geo.fileName);
                 }
 
                 LoadedGeoProcess?.Invoke(geoMap);

@@ -65,7 +65,7 @@ namespace MeshCommon
                     // A file name that appears twice throws ArgumentException and stops loading.
                     meshes.Add(msh.fileName, msh);
 
-                    LoadMeshProcess?.Invoke(msh, (float)br.BaseStream.Position / (float)br.BaseStream.Length * 100);
+                    LoadMeshProcess?.Invoke(msh, (float)br.BaseStream.Position / br.BaseStream.Length * 100);
                 }
 
 
