@@ -153,16 +153,15 @@ namespace GeoPreview
             ((MeshGeometry3D)model.Geometry).Positions = positions;
 
             int V1 = 0, V2 = 0;
-            int size = tableSize;
 
             for (int j = 0; j < tableSize - 1; ++j)
             {
                 for (int i = 0; i < tableSize-1; ++i)
                 {
                     // Each grid cell becomes two triangles between rows j and j+1. For example,
-                    // with size 128, cell (0,0) uses vertices 0, 1, 128 and 129.
-                    V1 = i + j * size;
-                    V2 = V1 + size ;
+                    // with tableSize 128, cell (0,0) uses vertices 0, 1, 128 and 129.
+                    V1 = i + j * tableSize;
+                    V2 = V1 + tableSize;
                     indices.Add(V1);
                     indices.Add(V2 + 1);
                     indices.Add(V2);

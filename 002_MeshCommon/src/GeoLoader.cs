@@ -35,7 +35,7 @@ namespace MeshCommon
                 // object records.
                 if (isMap == 0)
                 {
-                    var dummy = br.ReadInt16();                    
+                    br.ReadInt16();
                 }
                 else
                 {
@@ -87,23 +87,17 @@ namespace MeshCommon
 
                     // The stored 3x3 rotation is transposed into the Matrix3D by swapping each
                     // off-diagonal pair.
-                    var i1 = matrix.M12;
-                    var i2 = matrix.M21;
+                    var swap = matrix.M12;
+                    matrix.M12 = matrix.M21;
+                    matrix.M21 = swap;
 
-                    matrix.M12 = i2;
-                    matrix.M21 = i1;
+                    swap = matrix.M13;
+                    matrix.M13 = matrix.M31;
+                    matrix.M31 = swap;
 
-                    i1 = matrix.M13;
-                    i2 = matrix.M31;
-
-                    matrix.M13 = i2;
-                    matrix.M31 = i1;
-
-                    i1 = matrix.M23;
-                    i2 = matrix.M32;
-
-                    matrix.M23 = i2;
-                    matrix.M32 = i1;
+                    swap = matrix.M23;
+                    matrix.M23 = matrix.M32;
+                    matrix.M32 = swap;
 
 
 

@@ -46,9 +46,6 @@ namespace MeshCommon
 
                     var meshCount = br.ReadInt16();
 
-                    List<byte> materialIds = new List<byte>();
-                    List<byte> collisionIDs = new List<byte>();
-
                     for (int i = 0; i < meshCount; i++)
                     {
                         // Each sub-mesh is a short point count with 12 bytes per point, then an
