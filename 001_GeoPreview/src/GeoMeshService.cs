@@ -82,15 +82,15 @@ namespace GeoPreview
                     mesh.position.Y >= minY*2)
                 {
                     var mainMesh = MeshService.Instance.getMesh(mesh.fileName);
-                    var geoMesh = MeshService.Instance.MeshGeometries(mesh.fileName);
+                    var geometries = MeshService.Instance.MeshGeometries(mesh.fileName);
                     // The parts are added one after another in MeshGeometries order. The page's
                     // recolouring relies on these consecutive runs.
-                    foreach (var m3d in geoMesh)
+                    foreach (var geometry in geometries)
                     {
-                        GeometryModel3D meshGeometry3D = new GeometryModel3D
+                        GeometryModel3D geometryModel = new GeometryModel3D
                         {
-                            Geometry = m3d.geometryObject,
-                            Material = MaterialHelper.CreateMaterial(MeshService.Instance.getColor(m3d.collisionIntention)),
+                            Geometry = geometry.geometryObject,
+                            Material = MaterialHelper.CreateMaterial(MeshService.Instance.getColor(geometry.collisionIntention)),
                             BackMaterial = MaterialHelper.CreateMaterial(Colors.Gray)
                         };
 
@@ -116,11 +116,11 @@ namespace GeoPreview
                         // Only the 3x3 rotation/scale block is copied, and translation comes from
                         // the position. M44 must be 1 or the affine transform degenerates.
                         m.M44 = 1.0;
-                        meshGeometry3D.Transform = new MatrixTransform3D(m);
+                        geometryModel.Transform = new MatrixTransform3D(m);
 
-                        models.Add(meshGeometry3D);
+                        models.Add(geometryModel);
 
-                        _models.Add(meshGeometry3D, mesh.id);
+                        _models.Add(geometryModel, mesh.id);
                     }
                 }
             }

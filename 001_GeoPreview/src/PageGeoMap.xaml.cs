@@ -16,7 +16,7 @@ namespace GeoPreview
     {
         /// <summary>
         /// Maps each placed model on the map to the 1-based id of its entry in the geo map's mesh
-        /// list. It is rebuilt by addCollages whenever the shown region changes.
+        /// list. It is rebuilt by addGeometryModels whenever the shown region changes.
         /// </summary>
         Dictionary<Model3D, int> Models = new Dictionary<Model3D, int>();
 
@@ -96,7 +96,7 @@ namespace GeoPreview
 
                         tbMyObjectId.Text = SelectedObjectMesh.id.ToString();
 
-                        UpdateCollusions();
+                        UpdateCollisions();
 
                         tbMaterialId.Text = SelectedObjectMesh.materialId.ToString();
 
@@ -147,7 +147,7 @@ namespace GeoPreview
                                 SelectedObjectMesh = geometryObject;
 
                                 tbMyObjectId.Text = meshid.ToString();
-                                UpdateCollusions();
+                                UpdateCollisions();
                                 tbMaterialId.Text = geometryObject.materialId.ToString();
 
                                 ((GeometryModel3D) SelectedModelObject).Material = MaterialHelper.CreateMaterial(Colors.Chocolate);
@@ -234,7 +234,7 @@ namespace GeoPreview
 
             // Refreshes all boxes from the new value, so None unchecks when a flag is set, and the
             // flag boxes clear when None is checked.
-            UpdateCollusions();
+            UpdateCollisions();
 
             if(SelectModels.Count == 1)
             ((GeometryModel3D)SelectedModelObject).Material = MaterialHelper.CreateMaterial(MeshService.Instance.getColor(SelectedObjectMesh.collisionIntention));
@@ -288,7 +288,7 @@ namespace GeoPreview
             }
         }
 
-        private void setNullCollusions()
+        private void setNullCollisions()
         {
             cbNone.IsChecked = false;
             cbPhy.IsChecked = false;
@@ -300,12 +300,12 @@ namespace GeoPreview
             cbMove.IsChecked = false;
         }
 
-        private void UpdateCollusions()
+        private void UpdateCollisions()
         {
             if (SelectedObjectMesh == null)
                 return;
 
-            setNullCollusions();
+            setNullCollisions();
 
             if (SelectedObjectMesh.collisionIntention == 0x00)
             {
@@ -356,7 +356,7 @@ namespace GeoPreview
             group.Children.Clear();
 
             group.Children.Add(GeoMeshService.Instance.TerrainGeometryModel(minX, maxX, minY, maxY, _tableSizeOut));
-            addCollages();
+            addGeometryModels();
         }
 
         private void CalcularGrid()
@@ -475,7 +475,7 @@ namespace GeoPreview
             group.Children.Clear();
 
             group.Children.Add(GeoMeshService.Instance.TerrainGeometryModel(minX, maxX, minY, maxY, _tableSizeOut));
-            addCollages();
+            addGeometryModels();
         }
 
         private void MapRegionMouseEnter(object sender, System.Windows.Input.MouseEventArgs e)
@@ -492,7 +492,7 @@ namespace GeoPreview
                 ((Label)sender).BorderThickness = new System.Windows.Thickness(0.5);
         }
 
-        void addCollages()
+        void addGeometryModels()
         {
            // This replaces Models with a new map that matches the models added to the group.
            foreach (GeometryModel3D geometry in GeoMeshService.Instance.GeometryModels(out Models, minX, maxX, minY, maxY, _tableSizeOut))

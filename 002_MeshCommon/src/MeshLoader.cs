@@ -205,7 +205,7 @@ namespace MeshCommon
         {
             List<Geo3DGeometryObject> geometries = new List<Geo3DGeometryObject>();
 
-            Geo3DGeometryObject objects = null;
+            Geo3DGeometryObject geometry = null;
 
             using (var br = new BinaryReader(new MemoryStream(m_originalFileBytes)))
             {
@@ -215,8 +215,8 @@ namespace MeshCommon
 
                 for (int i = 0; i < numModel; i++)
                 {
-                    objects = new Geo3DGeometryObject(i + 1);
-                    objects.geometryObject = new MeshGeometry3D();
+                    geometry = new Geo3DGeometryObject(i + 1);
+                    geometry.geometryObject = new MeshGeometry3D();
 
                     var numPoints = br.ReadInt16();
 
@@ -229,7 +229,7 @@ namespace MeshCommon
                         pos.Y = br.ReadSingle();
                         pos.Z = br.ReadSingle();
 
-                        objects.geometryObject.Positions.Add(pos);
+                        geometry.geometryObject.Positions.Add(pos);
                     }
 
                     // The stored value is the number of indices, read in groups of three.
@@ -237,15 +237,15 @@ namespace MeshCommon
 
                     for(int j = 0; j < numIndices; j++)
                     {
-                        objects.geometryObject.TriangleIndices.Add(br.ReadInt16());
-                        objects.geometryObject.TriangleIndices.Add(br.ReadInt16());
-                        objects.geometryObject.TriangleIndices.Add(br.ReadInt16());
+                        geometry.geometryObject.TriangleIndices.Add(br.ReadInt16());
+                        geometry.geometryObject.TriangleIndices.Add(br.ReadInt16());
+                        geometry.geometryObject.TriangleIndices.Add(br.ReadInt16());
                     }
 
-                    objects.materialId = br.ReadByte();
-                    objects.collisionIntention = br.ReadByte();
+                    geometry.materialId = br.ReadByte();
+                    geometry.collisionIntention = br.ReadByte();
 
-                    geometries.Add(objects);
+                    geometries.Add(geometry);
                 }
             }                        
 
