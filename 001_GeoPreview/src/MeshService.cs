@@ -174,31 +174,31 @@ namespace GeoPreview
             // Example: 0b00010100 has bits 0x10 and 0x04 set, and 0x10 wins, giving Magenta. A
             // value of 0 stays Orange.
             Color color = Colors.Orange;
-            if ((0b01000000 & collisionIntention) == 0b01000000)
+            if (((int)CollisionIntention.MOVEABLE & collisionIntention) == (int)CollisionIntention.MOVEABLE)
             {
                 color = Colors.Blue;
             }
-            else if ((0b00100000 & collisionIntention) == 0b00100000)
+            else if (((int)CollisionIntention.EVENT & collisionIntention) == (int)CollisionIntention.EVENT)
             {
                 color = Colors.Pink;
             }
-            else if ((0b00010000 & collisionIntention) == 0b00010000)
+            else if (((int)CollisionIntention.DOOR & collisionIntention) == (int)CollisionIntention.DOOR)
             {
                 color = Colors.Magenta;
             }
-            else if ((0b00001000 & collisionIntention) == 0b00001000)
+            else if (((int)CollisionIntention.WALK & collisionIntention) == (int)CollisionIntention.WALK)
             {
                 color = Colors.Aqua;
             }
-            else if ((0b00000100 & collisionIntention) == 0b00000100)
+            else if (((int)CollisionIntention.SKILL & collisionIntention) == (int)CollisionIntention.SKILL)
             {
                 color = Colors.Yellow;
             }
-            else if ((0b00000010 & collisionIntention) == 0b00000010)
+            else if (((int)CollisionIntention.MATERIAL & collisionIntention) == (int)CollisionIntention.MATERIAL)
             {
                 color = Colors.Olive;
             }
-            else if ((0b00000001 & collisionIntention) == 0b00000001)
+            else if (((int)CollisionIntention.PHYSICAL & collisionIntention) == (int)CollisionIntention.PHYSICAL)
             {
                 color = Colors.OrangeRed;
             }

@@ -183,49 +183,49 @@ namespace GeoPreview
             {
                 case "cbNone":
                     if (cb.IsChecked == true)
-                        SelectedObjectMesh.collisionIntention = 0x00;
+                        SelectedObjectMesh.collisionIntention = (byte)CollisionIntention.NONE;
                     break;
                 case "cbPhy":
                     if (cb.IsChecked == true)
-                        SelectedObjectMesh.collisionIntention |= 0x01;
+                        SelectedObjectMesh.collisionIntention |= (byte)CollisionIntention.PHYSICAL;
                     else
-                        SelectedObjectMesh.collisionIntention ^= 0x01;
+                        SelectedObjectMesh.collisionIntention ^= (byte)CollisionIntention.PHYSICAL;
                     break;
                 case "cbMat":
                     if (cb.IsChecked == true)
-                        SelectedObjectMesh.collisionIntention |= 0x02;
+                        SelectedObjectMesh.collisionIntention |= (byte)CollisionIntention.MATERIAL;
                     else
-                        SelectedObjectMesh.collisionIntention ^= 0x02;
+                        SelectedObjectMesh.collisionIntention ^= (byte)CollisionIntention.MATERIAL;
                     break;
                 case "cbSkill":
                     if (cb.IsChecked == true)
-                        SelectedObjectMesh.collisionIntention |= 0x04;
+                        SelectedObjectMesh.collisionIntention |= (byte)CollisionIntention.SKILL;
                     else
-                        SelectedObjectMesh.collisionIntention ^= 0x04;
+                        SelectedObjectMesh.collisionIntention ^= (byte)CollisionIntention.SKILL;
                     break;
                 case "cbWalk":
                     if (cb.IsChecked == true)
-                        SelectedObjectMesh.collisionIntention |= 0x08;
+                        SelectedObjectMesh.collisionIntention |= (byte)CollisionIntention.WALK;
                     else
-                        SelectedObjectMesh.collisionIntention ^= 0x08;
+                        SelectedObjectMesh.collisionIntention ^= (byte)CollisionIntention.WALK;
                     break;
                 case "cbDoor":
                     if (cb.IsChecked == true)
-                        SelectedObjectMesh.collisionIntention |= 0x10;
+                        SelectedObjectMesh.collisionIntention |= (byte)CollisionIntention.DOOR;
                     else
-                        SelectedObjectMesh.collisionIntention ^= 0x10;
+                        SelectedObjectMesh.collisionIntention ^= (byte)CollisionIntention.DOOR;
                     break;
                 case "cbEvent":
                     if (cb.IsChecked == true)
-                        SelectedObjectMesh.collisionIntention |= 0x20;
+                        SelectedObjectMesh.collisionIntention |= (byte)CollisionIntention.EVENT;
                     else
-                        SelectedObjectMesh.collisionIntention ^= 0x20;
+                        SelectedObjectMesh.collisionIntention ^= (byte)CollisionIntention.EVENT;
                     break;
                 case "cbMove":
                     if (cb.IsChecked == true)
-                        SelectedObjectMesh.collisionIntention |= 0x40;
+                        SelectedObjectMesh.collisionIntention |= (byte)CollisionIntention.MOVEABLE;
                     else
-                        SelectedObjectMesh.collisionIntention ^= 0x40;
+                        SelectedObjectMesh.collisionIntention ^= (byte)CollisionIntention.MOVEABLE;
                     break;
             }
 
@@ -307,7 +307,7 @@ namespace GeoPreview
 
             setNullCollisions();
 
-            if (SelectedObjectMesh.collisionIntention == 0x00)
+            if (SelectedObjectMesh.collisionIntention == (byte)CollisionIntention.NONE)
             {
                 cbNone.IsChecked = true;
             }
@@ -318,25 +318,25 @@ namespace GeoPreview
                 for (var i = 0; i < 7; i++)
                     switch (1 << i & SelectedObjectMesh.collisionIntention)
                     {
-                        case 0x01:
+                        case (int)CollisionIntention.PHYSICAL:
                             cbPhy.IsChecked = true;
                             break;
-                        case 0x02:
+                        case (int)CollisionIntention.MATERIAL:
                             cbMat.IsChecked = true;
                             break;
-                        case 0x04:
+                        case (int)CollisionIntention.SKILL:
                             cbSkill.IsChecked = true;
                             break;
-                        case 0x08:
+                        case (int)CollisionIntention.WALK:
                             cbWalk.IsChecked = true;
                             break;
-                        case 0x10:
+                        case (int)CollisionIntention.DOOR:
                             cbDoor.IsChecked = true;
                             break;
-                        case 0x20:
+                        case (int)CollisionIntention.EVENT:
                             cbEvent.IsChecked = true;
                             break;
-                        case 0x40:
+                        case (int)CollisionIntention.MOVEABLE:
                             cbMove.IsChecked = true;
                             break;
                     }
